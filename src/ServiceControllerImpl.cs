@@ -335,7 +335,15 @@ namespace ServiceController
                 else
                 {
                     // find the first IP v 4 address
-                    IPAddress[] ipAddresses = Dns.GetHostAddresses(machineName);
+                    IPAddress[] ipAddresses = new IPAddress[0];
+                    try
+                    {
+                        ipAddresses = Dns.GetHostAddresses(machineName);
+                    }
+                    catch (System.Net.Sockets.SocketException)
+                    {
+                        // a name that doesn't resolve has no address, which is logged below
+                    }
                     // Only IPv4 is accepted, and the first IPv4 address found is used.
                     foreach (IPAddress ip in ipAddresses)
                     {

@@ -13,14 +13,26 @@ namespace ServiceController
         {
             Install(drop, Path.GetDirectoryName(typeof(ServiceUpdate).Assembly.Location));
 
-            // The service runs under mono-service, whose command line Environment.CommandLine holds;
-            // a shell starts it again once this process has ended and released its lock file.
+            // The service runs under mono-service, whose command line Environment.CommandLine holds.
+            // Once this process has ended, a shell removes the lock file that mono-service leaves
+            // behind on Exit (given by -l:, or its default) and starts the service again.
+            string lockFile = "/tmp/" + Path.GetFileName(typeof(ServiceUpdate).Assembly.Location) + ".lock";
+            foreach (string arg in Environment.GetCommandLineArgs())
+            {
+                if (arg.StartsWith("-l:"))
+                {
+                    lockFile = arg.Substring(3);
+                }
+            }
             ProcessStartInfo start = new ProcessStartInfo("/bin/sh", String.Format(
-                "-c \"while kill -0 {0} 2>/dev/null; do sleep 1; done; exec mono {1}\"",
-                Process.GetCurrentProcess().Id, Environment.CommandLine));
+                "-c \"while kill -0 {0} 2>/dev/null; do sleep 1; done; rm -f '{1}'; exec mono {2}\"",
+                Process.GetCurrentProcess().Id, lockFile, Environment.CommandLine));
             start.UseShellExecute = false;
             Process.Start(start);
+            // mono-service's Stop only runs OnStop, so the process ends here, before OnUpdate
+            // resumes the saved queue.
             MFServiceController.Instance.Stop();
+            Environment.Exit(0);
         }
 
         /// <summary>

@@ -28,40 +28,48 @@ namespace AutomationClient
 
             ChannelServices.RegisterChannel(new HttpClientChannel(), false);
             IServiceController service = (IServiceController)Activator.GetObject(typeof(IServiceController), ServiceUrl);
-            if (args.Length >= 2 && args[0] == "event")
+            try
             {
-                MFEventArgs eventArgs = null;
-                if (args.Length == 4)
+                if (args.Length >= 2 && args[0] == "event")
                 {
-                    eventArgs = new BuildEventArgs { Branch = args[3] };
+                    MFEventArgs eventArgs = null;
+                    if (args.Length == 4)
+                    {
+                        eventArgs = new BuildEventArgs { Branch = args[3] };
+                    }
+                    else if (args.Length == 3)
+                    {
+                        eventArgs = new MFEventArgs();
+                    }
+                    if (eventArgs != null)
+                    {
+                        eventArgs.Info = args[2];
+                    }
+                    service.OnAutomationEvent(args[1], eventArgs);
                 }
-                else if (args.Length == 3)
+                else if (args.Length == 2 && args[0] == "add")
                 {
-                    eventArgs = new MFEventArgs();
+                    service.AddMachineController(args[1]);
                 }
-                if (eventArgs != null)
+                else if (args.Length == 2 && args[0] == "remove")
                 {
-                    eventArgs.Info = args[2];
+                    service.RemoveMachineController(args[1]);
                 }
-                service.OnAutomationEvent(args[1], eventArgs);
+                else if (args.Length == 3 && args[0] == "status")
+                {
+                    service.UpdateMachineController(args[1], (IMachineControllerStatus)Enum.Parse(typeof(IMachineControllerStatus), args[2], true));
+                }
+                else
+                {
+                    Console.Error.WriteLine("usage: AutomationClient.exe event NAME [INFO [BRANCH]] | add MACHINE | remove MACHINE");
+                    Console.Error.WriteLine("       | status MACHINE Started|Available|ShuttingDown | controller");
+                    return 2;
+                }
             }
-            else if (args.Length == 2 && args[0] == "add")
+            catch (Exception ex)
             {
-                service.AddMachineController(args[1]);
-            }
-            else if (args.Length == 2 && args[0] == "remove")
-            {
-                service.RemoveMachineController(args[1]);
-            }
-            else if (args.Length == 3 && args[0] == "status")
-            {
-                service.UpdateMachineController(args[1], (IMachineControllerStatus)Enum.Parse(typeof(IMachineControllerStatus), args[2], true));
-            }
-            else
-            {
-                Console.Error.WriteLine("usage: AutomationClient.exe event NAME [INFO [BRANCH]] | add MACHINE | remove MACHINE");
-                Console.Error.WriteLine("       | status MACHINE Started|Available|ShuttingDown | controller");
-                return 2;
+                Console.Error.WriteLine(ex.Message);
+                return 1;
             }
             return 0;
         }

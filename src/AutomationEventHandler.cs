@@ -45,7 +45,7 @@ namespace ServiceController
                 // </HandlerInfo>
 
                 // determine each child BuildTaskDescription node and add them to the build list
-                m_Description = GetMetadata(value, "Description", false);
+                m_Description = GetMetadata(value, "Description", true);
                 // Events and Task are required, so a missing one throws ArgumentException and the
                 // handler is never set up; BuildBranch is optional and may reach each
                 // EventDescriptor as null.

@@ -36,8 +36,14 @@ namespace ServiceController
             // callers use.
             machine = machine.ToUpper();
 
+            MachineInfo minfo;
+            lock (m_machineDictionary)
+            {
+                m_machineDictionary.TryGetValue(machine, out minfo);
+            }
+
             // need to add this machine controller
-            if (!m_machineDictionary.ContainsKey(machine))
+            if (minfo == null)
             {
                 try
                 {
@@ -50,12 +56,18 @@ namespace ServiceController
                     // we've already logged it
                     return false;
                 }
+
+                lock (m_machineDictionary)
+                {
+                    if (!m_machineDictionary.TryGetValue(machine, out minfo))
+                        return false;
+                }
             }
 
             // Add this task to the machine queue
-            lock (m_machineDictionary[machine].m_TaskQueue)
+            lock (minfo.m_TaskQueue)
             {
-                m_machineDictionary[machine].m_TaskQueue.Enqueue(info);
+                minfo.m_TaskQueue.Enqueue(info);
             }
            
             return true;
@@ -193,15 +205,15 @@ namespace ServiceController
                     }
                 }
 
-                // save state to a file
-                LogUtil.WriteInformation(MFServiceController.Instance.m_log, string.Format("Saving the event queue to disk"));
-                // The queue is saved only after the drain, so events raised while suspended are
-                // part of what gets restored.
-                EventQueue.Instance.Save(MFServiceController.Instance.m_QueueFile);
-
-                // pull new build, overwrite OldInstall and restart service
                 try
                 {
+                    // save state to a file
+                    LogUtil.WriteInformation(MFServiceController.Instance.m_log, string.Format("Saving the event queue to disk"));
+                    // The queue is saved only after the drain, so events raised while suspended are
+                    // part of what gets restored.
+                    EventQueue.Instance.Save(MFServiceController.Instance.m_QueueFile);
+
+                    // pull new build, overwrite OldInstall and restart service
                     ServiceUpdate.Update(ProjectLoader.MainProject.GetEvaluatedProperty("BuildUpdateDrop"));
                 }
                 catch (Exception ex)
@@ -321,9 +333,7 @@ namespace ServiceController
                     // Until we have a better way to figure if this is a problem
                     // we'll kick the client off ... just in case
                     LogUtil.WriteInformation(MFServiceController.Instance.m_log, string.Format("Machine Controller \"{0}\" already connected.  Did not pass loopback test", machineName));
-                    // This removal does not take the dictionary lock and does not stop the old
-                    // MachineThread.
-                    m_machineDictionary.Remove(machineName);
+                    RemoveMachineControllerInternal(machineName);
                 }
 
                 IPAddress ipAddress = null;
@@ -478,15 +488,18 @@ namespace ServiceController
         private static Dictionary<string, MachineInfo> m_machineDictionary = new Dictionary<string, MachineInfo>();
 
         /// <summary>
-        /// Statuses from unknown machines are dropped. This write runs without locks, and the drain
-        /// loop in OnUpdate reads it.
+        /// Statuses from unknown machines are dropped. This write takes the dictionary lock, as the
+        /// drain loop in OnUpdate does when it reads it.
         /// </summary>
         public void UpdateMachineController(String machine, IMachineControllerStatus status)
         {
             machine = machine.ToUpper();
-            if (m_machineDictionary.ContainsKey(machine))
+            lock (m_machineDictionary)
             {
-                m_machineDictionary[machine].m_MCStatus = status;
+                if (m_machineDictionary.ContainsKey(machine))
+                {
+                    m_machineDictionary[machine].m_MCStatus = status;
+                }
             }
         }
 

@@ -39,7 +39,7 @@ namespace ServiceController.Tests
       <Task><![CDATA[<Filter>Tests/Restored</Filter><MachineName>localhost</MachineName>]]></Task>
     </HandlerInfo>
     <HandlerInfo Include='Scheduled'>
-      <Description>Scheduled</Description>
+      <!-- no Description: it is optional -->
       <Events><![CDATA[
         <Event Name='Soon' Filter='ScheduledTask'><Schedule><Frequency Value='OneTime' Start='{0:s}'/></Schedule></Event>]]></Events>
       <Task><![CDATA[<Filter>Tests/Scheduled</Filter><MachineName>localhost</MachineName>]]></Task>

@@ -132,13 +132,10 @@ namespace ServiceController
                     return;
                 }
 
-                bool lockTaken = false;
-                Dictionary<string, MachineInfo> dict = m_machineDictionary;
-                try
+                // The dictionary stays locked while updates are sent; ExecuteTask adds no
+                // machines then, because only known keys are used.
+                lock (m_machineDictionary)
                 {
-                    // The dictionary stays locked while updates are sent; ExecuteTask adds no
-                    // machines then, because only known keys are used.
-                    Monitor.Enter(dict, ref lockTaken);
                     // send the update command to all machine controllers
                     TaskInfo info = new TaskInfo(string.Format(@"\\{0}\{1}", Environment.MachineName, ProjectLoader.MainProject.GetEvaluatedProperty("BuildUpdateShare")));
                     info.m_Type = "update";
@@ -146,13 +143,6 @@ namespace ServiceController
                     {
                         LogUtil.WriteInformation(MFServiceController.Instance.m_log, string.Format("Sending update command to machine controller on {0}", kvp.Value.m_MachineName));
                         ExecuteTask(kvp.Value.m_MachineName, info);
-                    }
-                }
-                finally
-                {
-                    if (lockTaken)
-                    {
-                        Monitor.Exit(dict);
                     }
                 }
                 
@@ -169,25 +159,14 @@ namespace ServiceController
                     // Let the queues drain...
                     Thread.Sleep(1000);
 
-                    bool lockTaken2 = false;
-                    try
+                    lock (m_machineDictionary)
                     {
-                        Monitor.Enter(dict, ref lockTaken2);
                         foreach (KeyValuePair<string, MachineInfo> kvp in m_machineDictionary)
                         {
                             int count = 0;
-                            bool lockTaken3 = false;
-                            try
+                            lock (kvp.Value.m_TaskQueue)
                             {
-                                Monitor.Enter(kvp.Value.m_TaskQueue, ref lockTaken3);
                                 count = kvp.Value.m_TaskQueue.Count;
-                            }
-                            finally
-                            {
-                                if (lockTaken3)
-                                {
-                                    Monitor.Exit(kvp.Value.m_TaskQueue);
-                                }
                             }
 
                             if (kvp.Value.m_MCStatus == IMachineControllerStatus.Available || count != 0)
@@ -196,19 +175,12 @@ namespace ServiceController
                             }
                         }
                     }
-                    finally
-                    {
-                        if (lockTaken2)
-                        {
-                            Monitor.Exit(dict);
-                        }
-                    }
                 }
 
                 try
                 {
                     // save state to a file
-                    LogUtil.WriteInformation(MFServiceController.Instance.m_log, string.Format("Saving the event queue to disk"));
+                    LogUtil.WriteInformation(MFServiceController.Instance.m_log, "Saving the event queue to disk");
                     // The queue is saved only after the drain, so events raised while suspended are
                     // part of what gets restored.
                     EventQueue.Instance.Save(MFServiceController.Instance.m_QueueFile);
@@ -289,11 +261,8 @@ namespace ServiceController
             // A per-machine lock stops two connects for the same machine from racing, while other
             // machines can connect at the same time.
             Object machLock = MachineLock.GetMachineLock(machineName);
-            bool lockTaken = false;
-            try
+            lock (machLock)
             {
-                Monitor.Enter(machLock, ref lockTaken);
-
                 if (!MFServiceController.Instance.m_running)
                     throw new Exception("MFServiceController is shutting down");
 
@@ -401,13 +370,6 @@ namespace ServiceController
                     LogUtil.WriteInformation(MFServiceController.Instance.m_log, "Successfully added Machine Controller " + machineName);
                 }
             }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(machLock);
-                }
-            }
         }
 
         /// <summary>
@@ -417,23 +379,14 @@ namespace ServiceController
         static public void RemoveMachineControllerInternal(string machineName)
         {
             machineName = machineName.ToUpper();
-            bool lockTaken = false;
-            try
+            lock (m_machineDictionary)
             {
-                Monitor.Enter(m_machineDictionary, ref lockTaken);
                 if (m_machineDictionary.ContainsKey(machineName))
                 {
                     m_machineDictionary[machineName].m_MCStatus = IMachineControllerStatus.ShuttingDown;
                     m_machineDictionary[machineName].m_Thread.Stop();
                     m_machineDictionary.Remove(machineName);
                     LogUtil.WriteInformation(MFServiceController.Instance.m_log, "Successfully removed Machine Controller " + machineName);
-                }
-            }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(m_machineDictionary);
                 }
             }
 
@@ -447,13 +400,8 @@ namespace ServiceController
         {
             LogUtil.WriteInformation(MFServiceController.Instance.m_log, string.Format("Disconnecting {0} Machine Controllers", m_machineDictionary.Count));
 
-            bool lockTaken = false;
-
-            Dictionary<string, MachineInfo> dict = m_machineDictionary;
-            try
+            lock (m_machineDictionary)
             {
-                Monitor.Enter(dict, ref lockTaken);
-
                 foreach (string key in m_machineDictionary.Keys)
                 {
                     try
@@ -469,13 +417,6 @@ namespace ServiceController
                     }
                 }
                 m_machineDictionary.Clear();
-            }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(dict);
-                }
             }
         }
 

@@ -74,7 +74,7 @@ namespace Microsoft.SPOT.Automation.System.Common
     [Serializable]
     public class TaskInfo
     {
-        public string m_Type;
+        private string m_Type;
         private string m_Description;
         private TaskArgs m_TaskArgs = new TaskArgs();
 

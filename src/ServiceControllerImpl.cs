@@ -138,7 +138,7 @@ namespace ServiceController
                 {
                     // send the update command to all machine controllers
                     TaskInfo info = new TaskInfo(string.Format(@"\\{0}\{1}", Environment.MachineName, ProjectLoader.MainProject.GetEvaluatedProperty("BuildUpdateShare")));
-                    info.m_Type = "update";
+                    info.Type = "update";
                     foreach(KeyValuePair<string, MachineInfo> kvp in m_machineDictionary)
                     {
                         LogUtil.WriteInformation(MFServiceController.Instance.m_log, string.Format("Sending update command to machine controller on {0}", kvp.Value.m_MachineName));

@@ -195,11 +195,11 @@ namespace ServiceController
                         // For example, with a 10-minute period, a Duration of 6 and a start 25
                         // minutes ago, the next repeat comes in 5 minutes and the count starts at
                         // 2.
-                        if (start.AddMilliseconds((double)(m_RepeatDuration * m_RepeatInterval)) > now && m_RepeatTimer != null)
+                        if (start.AddMilliseconds(m_RepeatDuration * m_RepeatInterval) > now && m_RepeatTimer != null)
                         {
                             long delta = (long)now.Subtract(start).TotalMilliseconds;
 
-                            m_RepeatTimer.Interval = (double)(m_RepeatInterval - (delta % m_RepeatInterval));
+                            m_RepeatTimer.Interval = m_RepeatInterval - (delta % m_RepeatInterval);
                             m_RepeatCount = delta / m_RepeatInterval;
                             repeatEnable = true;
                         }
@@ -231,11 +231,11 @@ namespace ServiceController
                         // this will have to do
                         m_TaskTimer.Interval = start.AddDays(7.0).Subtract(now).TotalMilliseconds;
 
-                        if (start.AddMilliseconds((double)(m_RepeatDuration * m_RepeatInterval)) > now && m_RepeatTimer != null)
+                        if (start.AddMilliseconds(m_RepeatDuration * m_RepeatInterval) > now && m_RepeatTimer != null)
                         {
                             long delta = (long)now.Subtract(start).TotalMilliseconds;
 
-                            m_RepeatTimer.Interval = (double)(m_RepeatInterval - (delta % m_RepeatInterval));
+                            m_RepeatTimer.Interval = m_RepeatInterval - (delta % m_RepeatInterval);
                             m_RepeatCount = delta / m_RepeatInterval;
                             repeatEnable = true;
                         }
